@@ -10,7 +10,22 @@ static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+    }
+}
+
+static class Program
+{
+    [STAThread]
+    static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        if (!AppConfig.Load().IsConfigured)
+        {
+            using var setup = new ConfigForm(true);
+            setup.ShowDialog();
+            if (!setup.ConfigSaved) return;
+        }
+        Application.Run(new MainForm());
     }
 }
 
@@ -100,7 +115,7 @@ namespace QuaviRa
             // A fresh random salt on each call means the same password never yields the same
             // stored string twice.
             var salt = System.Security.Cryptography.RandomNumberGenerator.GetBytes(PasswordSaltSize);
-            var hash = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(password, salt, PasswordIterations, System.Security.Cryptography.HashAlgorithmName.SHA256, PasswordHashSize);
+            var hash = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt, PasswordIterations, System.Security.Cryptography.HashAlgorithmName.SHA256).GetBytes(PasswordHashSize);
             // Format is "pbkdf2$600000$<salt>$<hash>". A 16-byte salt becomes 24 Base64 characters
             // and a 32-byte hash becomes 44.
             return "pbkdf2$" + PasswordIterations + "$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(hash);
@@ -133,7 +148,7 @@ namespace QuaviRa
                     // An empty expected hash would make Pbkdf2 produce zero bytes, and two empty
                     // arrays would compare equal.
                     if (expected.Length == 0) return false;
-                    var actual = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, System.Security.Cryptography.HashAlgorithmName.SHA256, expected.Length);
+                    var actual = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt, iterations, System.Security.Cryptography.HashAlgorithmName.SHA256).GetBytes(expected.Length);
                     return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(actual, expected);
                 }
                 catch (FormatException)
@@ -205,7 +220,7 @@ namespace QuaviRa
             var urlHint = new Label { Text = "Entrez l'adresse web complete de votre instance QUAVIRA", Font = new System.Drawing.Font("Segoe UI", 9), ForeColor = System.Drawing.Color.FromArgb(140, 140, 150), AutoSize = true, Location = new System.Drawing.Point(p, y) };
             card.Controls.Add(urlHint);
             y += 28;
-            txtUrl = new TextBox { Location = new System.Drawing.Point(p, y), Size = new System.Drawing.Size(w, 36), PlaceholderText = "https://compta.example.com", Font = new System.Drawing.Font("Segoe UI", 13), BorderStyle = BorderStyle.FixedSingle };
+            txtUrl = new TextBox { Location = new System.Drawing.Point(p, y), Size = new System.Drawing.Size(w, 36), Font = new System.Drawing.Font("Segoe UI", 13), BorderStyle = BorderStyle.FixedSingle };
             if (!isFirstSetup && config.IsConfigured) txtUrl.Text = config.GetUrl();
             card.Controls.Add(txtUrl);
             y += 55;
@@ -224,9 +239,9 @@ namespace QuaviRa
 
             // Two password fields side by side
             int halfW = (w - 20) / 2;
-            txtPassword = new TextBox { Location = new System.Drawing.Point(p, y), Size = new System.Drawing.Size(halfW, 36), UseSystemPasswordChar = true, PlaceholderText = "Mot de passe", Font = new System.Drawing.Font("Segoe UI", 13), BorderStyle = BorderStyle.FixedSingle };
+            txtPassword = new TextBox { Location = new System.Drawing.Point(p, y), Size = new System.Drawing.Size(halfW, 36), UseSystemPasswordChar = true, Font = new System.Drawing.Font("Segoe UI", 13), BorderStyle = BorderStyle.FixedSingle };
             card.Controls.Add(txtPassword);
-            txtConfirmPassword = new TextBox { Location = new System.Drawing.Point(p + halfW + 20, y), Size = new System.Drawing.Size(halfW, 36), UseSystemPasswordChar = true, PlaceholderText = "Confirmer", Font = new System.Drawing.Font("Segoe UI", 13), BorderStyle = BorderStyle.FixedSingle };
+            txtConfirmPassword = new TextBox { Location = new System.Drawing.Point(p + halfW + 20, y), Size = new System.Drawing.Size(halfW, 36), UseSystemPasswordChar = true, Font = new System.Drawing.Font("Segoe UI", 13), BorderStyle = BorderStyle.FixedSingle };
             card.Controls.Add(txtConfirmPassword);
 
             y += 60;
@@ -345,6 +360,39 @@ namespace QuaviRa
                 txtPassword.Clear();
                 txtPassword.Focus();
             }
+        }
+    }
+
+    // ===================== Main Form =====================
+    public class MainForm : Form
+    {
+        private WebBrowser browser = null!;
+
+        public MainForm()
+        {
+            InitializeComponent();
+        }
+
+        private void InitializeComponent()
+        {
+            Text = "QUAVIRA";
+            Size = new System.Drawing.Size(1200, 800);
+            StartPosition = FormStartPosition.CenterScreen;
+            browser = new WebBrowser { Dock = DockStyle.Fill };
+            Controls.Add(browser);
+            browser.Navigate(AppConfig.Load().GetUrl());
+        }
+
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData != (Keys.Control | Keys.Shift | Keys.P)) return base.ProcessCmdKey(ref msg, keyData);
+            using var login = new LoginConfigForm();
+            login.ShowDialog(this);
+            if (!login.Authenticated) return true;
+            using var config = new ConfigForm(false);
+            config.ShowDialog(this);
+            if (config.ConfigSaved) browser.Navigate(AppConfig.Load().GetUrl());
+            return true;
         }
     }
 }
