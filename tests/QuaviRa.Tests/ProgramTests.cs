@@ -11,7 +11,8 @@ using Xunit;
 
 public class ProgramTests
 {
-    // Mono reads XDG_DATA_HOME at each call, so every test works on a config file of its own folder.
+    // Mono reads XDG_DATA_HOME at each call, so the tests work on a config file in a temporary
+    // folder, which each test starts by emptying.
     private static readonly string ConfigFile;
 
     static ProgramTests()
