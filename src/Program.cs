@@ -188,7 +188,7 @@ namespace QuaviRa
             MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen;
             BackColor = System.Drawing.Color.FromArgb(245, 245, 250);
             Font = new System.Drawing.Font("Segoe UI", 10);
-            try { string exeDir = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resources", "icon.ico"); if (System.IO.File.Exists(exeDir)) Icon = new System.Drawing.Icon(exeDir); } catch {}
+            try { string iconPath = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resources", "icon.ico"); if (System.IO.File.Exists(iconPath)) Icon = new System.Drawing.Icon(iconPath); } catch {}
 
             // Header
             var header = new Panel { Dock = DockStyle.Top, Height = 120, BackColor = System.Drawing.Color.FromArgb(79, 70, 229) };
@@ -313,7 +313,7 @@ namespace QuaviRa
             MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen;
             BackColor = System.Drawing.Color.FromArgb(245, 245, 250);
             Font = new System.Drawing.Font("Segoe UI", 10);
-            try { string exeDir = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resources", "icon.ico"); if (System.IO.File.Exists(exeDir)) Icon = new System.Drawing.Icon(exeDir); } catch {}
+            try { string iconPath = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resources", "icon.ico"); if (System.IO.File.Exists(iconPath)) Icon = new System.Drawing.Icon(iconPath); } catch {}
 
             // Header
             var header = new Panel { Dock = DockStyle.Top, Height = 80, BackColor = System.Drawing.Color.FromArgb(79, 70, 229) };
