@@ -8,8 +8,8 @@ static class ApplicationConfiguration
 {
     public static void Initialize()
     {
-        System.Windows.Forms.Application.EnableVisualStyles();
-        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
     }
 }
 
@@ -50,7 +50,7 @@ namespace QuaviRa
             try
             {
                 if (File.Exists(ConfigPath))
-                    return System.Text.Json.JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(ConfigPath)) ?? new AppConfig();
+                    return JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(ConfigPath)) ?? new AppConfig();
             }
             catch {}
             return new AppConfig();
@@ -63,7 +63,7 @@ namespace QuaviRa
         {
             var dir = Path.GetDirectoryName(ConfigPath)!;
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-            var json = System.Text.Json.JsonSerializer.Serialize(this);
+            var json = JsonSerializer.Serialize(this);
             File.WriteAllText(ConfigPath, json);
         }
 
@@ -188,7 +188,7 @@ namespace QuaviRa
             MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen;
             BackColor = System.Drawing.Color.FromArgb(245, 245, 250);
             Font = new System.Drawing.Font("Segoe UI", 10);
-            try { string iconPath = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resources", "icon.ico"); if (System.IO.File.Exists(iconPath)) Icon = new System.Drawing.Icon(iconPath); } catch {}
+            try { string iconPath = Path.Combine(AppContext.BaseDirectory, "Resources", "icon.ico"); if (File.Exists(iconPath)) Icon = new System.Drawing.Icon(iconPath); } catch {}
 
             // Header
             var header = new Panel { Dock = DockStyle.Top, Height = 120, BackColor = System.Drawing.Color.FromArgb(79, 70, 229) };
@@ -286,11 +286,11 @@ namespace QuaviRa
             // If Save throws, ConfigSaved stays false and the form stays open.
             config.Save();
             ConfigSaved = true;
-            System.Windows.Forms.MessageBox.Show("Configuration enregistree avec succes.", "QUAVIRA", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show("Configuration enregistree avec succes.", "QUAVIRA", MessageBoxButtons.OK, MessageBoxIcon.Information);
             Close();
         }
 
-        private void ShowError(string msg) => System.Windows.Forms.MessageBox.Show(msg, "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        private void ShowError(string msg) => MessageBox.Show(msg, "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
     // ===================== Login Form =====================
@@ -313,7 +313,7 @@ namespace QuaviRa
             MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen;
             BackColor = System.Drawing.Color.FromArgb(245, 245, 250);
             Font = new System.Drawing.Font("Segoe UI", 10);
-            try { string iconPath = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Resources", "icon.ico"); if (System.IO.File.Exists(iconPath)) Icon = new System.Drawing.Icon(iconPath); } catch {}
+            try { string iconPath = Path.Combine(AppContext.BaseDirectory, "Resources", "icon.ico"); if (File.Exists(iconPath)) Icon = new System.Drawing.Icon(iconPath); } catch {}
 
             // Header
             var header = new Panel { Dock = DockStyle.Top, Height = 80, BackColor = System.Drawing.Color.FromArgb(79, 70, 229) };
@@ -356,7 +356,7 @@ namespace QuaviRa
             }
             else
             {
-                System.Windows.Forms.MessageBox.Show("Mot de passe incorrect.", "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Mot de passe incorrect.", "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 txtPassword.Clear();
                 txtPassword.Focus();
             }
