@@ -145,7 +145,7 @@ namespace QuaviRa
                     if (!int.TryParse(parts[1], out var iterations) || iterations <= 0) return false;
                     var salt = Convert.FromBase64String(parts[2]);
                     var expected = Convert.FromBase64String(parts[3]);
-                    // An empty expected hash would make Pbkdf2 produce zero bytes, and two empty
+                    // An empty expected hash would make GetBytes produce zero bytes, and two empty
                     // arrays would compare equal.
                     if (expected.Length == 0) return false;
                     var actual = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt, iterations, System.Security.Cryptography.HashAlgorithmName.SHA256).GetBytes(expected.Length);
